@@ -84,4 +84,88 @@ namespace PlagueDoctor.States
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
+
+    /// <summary>«Чёрная смерть», удар: пике вниз по взгляду и взрыв чумы при приземлении.</summary>
+    public class BlackDeathSlam : BaseSkillState
+    {
+        private const float DiveSpeed = 60f;
+        /// <summary>The dive always points at least this far down, so it never rises.</summary>
+        private const float MaxAimY = -0.5f;
+        /// <summary>Without reaching the ground the slam lands anyway after this long.</summary>
+        private const float MaxDuration = 1f;
+        private const float Radius = 10f;
+        /// <summary>1200% of the texts.</summary>
+        private const float DamageCoefficient = 12f;
+
+        private Vector3 _direction;
+        private bool _landed;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            Anim.Play(this, "FullBody, Override", "UltSlam");
+            CaneTrail.Set(this, true);
+
+            if (isAuthority)
+            {
+                _direction = GetAimRay().direction;
+                _direction.y = Mathf.Min(_direction.y, MaxAimY);
+                _direction.Normalize();
+                characterMotor.velocity = _direction * DiveSpeed;
+            }
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (_landed) return;
+            if (characterMotor.isGrounded || fixedAge >= MaxDuration)
+            {
+                _landed = true;
+                Land();
+            }
+            else if (isAuthority)
+            {
+                // Overwritten every tick, like the hover, so gravity does not bend the dive.
+                characterMotor.velocity = _direction * DiveSpeed;
+            }
+        }
+
+        private void Land()
+        {
+            Vector3 feet = characterBody.footPosition;
+            // The effects play on every client; the blast is dealt by the authority only.
+            if (PlagueDoctorContent.SlamEffect != null)
+                EffectManager.SpawnEffect(PlagueDoctorContent.SlamEffect, new EffectData { origin = feet, scale = Radius }, false);
+            Fx.Shockwave(feet, Radius);
+            if (!isAuthority) return;
+
+            // A Special hit detonates the victim's plague through Plague's own damage hook.
+            new BlastAttack
+            {
+                attacker = gameObject,
+                inflictor = gameObject,
+                teamIndex = GetTeam(),
+                position = feet,
+                radius = Radius,
+                baseDamage = damageStat * DamageCoefficient,
+                procCoefficient = 1f,
+                falloffModel = BlastAttack.FalloffModel.None,
+                attackerFiltering = AttackerFiltering.NeverHitSelf,
+                crit = RollCrit(),
+                damageType = Plague.Source(DamageSource.Special),
+            }.Fire();
+            outer.SetNextStateToMain();
+        }
+
+        /// <summary>The trail and the full-body layer are stopped here, so an interrupted slam cleans up too.</summary>
+        public override void OnExit()
+        {
+            CaneTrail.Set(this, false);
+            Anim.Stop(this, "FullBody, Override");
+            base.OnExit();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
+    }
 }
