@@ -302,7 +302,11 @@ namespace UnityEngine
             public int current;
             public float weight;
             public float transitionEnd;
+            public float clipEnd;
         }
+
+        /// <summary>Every clip lasts this long at speed 1; then the layer goes back to Empty.</summary>
+        private const float ClipLength = 0.5f;
 
         private Layer[] _layers = new Layer[0];
         private Dictionary<int, float> _floats;
@@ -342,6 +346,21 @@ namespace UnityEngine
             if (index < 0) return;
             _layers[layer].current = index;
             _layers[layer].transitionEnd = 0f;
+            float speed = GetFloat(StringToHash("attackRate"));
+            _layers[layer].clipEnd = Time.time + ClipLength / (speed > 0f ? speed : 1f);
+        }
+
+        private void Update()
+        {
+            for (int i = 0; i < _layers.Length; i++)
+            {
+                int empty = StateIndex(i, StringToHash("Empty"));
+                if (empty >= 0 && _layers[i].current != empty && Time.time >= _layers[i].clipEnd)
+                {
+                    _layers[i].current = empty;
+                    _layers[i].transitionEnd = Time.time + 0.1f;
+                }
+            }
         }
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer)
