@@ -39,7 +39,7 @@ namespace RoR2
         public float damage { get; private set; }
         public float attackSpeed { get; set; }
         public float moveSpeed { get; private set; }
-        public float crit { get; private set; }
+        public float crit { get; set; }
 
         public HealthComponent healthComponent { get; private set; }
         public TeamComponent teamComponent { get; private set; }
