@@ -77,7 +77,6 @@ namespace UnityEngine
         public static void InitState(int seed) => _random = new System.Random(seed);
         public static float value => (float)_random.NextDouble();
         public static int Range(int min, int max) => _random.Next(min, max);
-        public static float Range(float min, float max) => min + value * (max - min);
     }
 
     public static class Mathf
@@ -122,7 +121,6 @@ namespace UnityEngine
         public void Normalize() => this = normalized;
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -160,7 +158,6 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1);
         /// <summary>Linear to gamma space, by the usual 1/2.2 power.</summary>
         public Color gamma => new Color(Mathf.Pow(r, 1 / 2.2f), Mathf.Pow(g, 1 / 2.2f), Mathf.Pow(b, 1 / 2.2f), a);
-        public override string ToString() => $"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})";
     }
 }
 

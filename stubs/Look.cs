@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -97,7 +96,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => _properties[property] = value;
         public Texture GetTexture(string property) => _properties.TryGetValue(property, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Renderer : Component
@@ -227,7 +225,6 @@ namespace UnityEngine
         {
             internal ParticleSystem ps;
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
-            public Burst[] bursts => ps.bursts;
             public void SetBursts(Burst[] bursts) => ps.bursts = bursts;
         }
 

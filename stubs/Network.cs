@@ -20,8 +20,6 @@ namespace UnityEngine.Networking
             return new NetworkHash128 { _bytes = bytes };
         }
 
-        public bool IsValid() => _bytes != null && Array.Exists(_bytes, b => b != 0);
-
         public override string ToString() => _bytes == null ? "" : BitConverter.ToString(_bytes).Replace("-", "").ToLowerInvariant();
     }
 

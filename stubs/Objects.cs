@@ -1,6 +1,5 @@
 // Stand-in for Unity's objects: Object, GameObject, components, behaviours and transforms.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -22,8 +21,6 @@ namespace UnityEngine
             IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-
-        public override string ToString() => name;
 
         internal virtual Object CloneShallow() => (Object)MemberwiseClone();
 
@@ -105,8 +102,6 @@ namespace UnityEngine
 
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -116,7 +111,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -127,15 +121,15 @@ namespace UnityEngine
             if (_activeSelf == value) return;
             bool was = activeInHierarchy;
             _activeSelf = value;
-            if (!was && activeInHierarchy) Activated(false);
+            if (!was && activeInHierarchy) Activated();
             else if (was && !activeInHierarchy) Deactivated();
         }
 
-        internal void Activated(bool enabledOnly)
+        internal void Activated()
         {
             if (!activeInHierarchy) return;
             foreach (Component c in components.ToList()) (c as Behaviour)?.Wake();
-            foreach (Transform child in transform.children.ToList()) child.gameObject.Activated(enabledOnly);
+            foreach (Transform child in transform.children.ToList()) child.gameObject.Activated();
         }
 
         internal void Deactivated()
@@ -156,7 +150,6 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => !(c as Object).destroyed);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
@@ -227,7 +220,6 @@ namespace UnityEngine
 
         internal virtual void Added() { }
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = true) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -277,7 +269,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal List<Transform> children = new List<Transform>();
         private Transform _parent;
@@ -287,9 +279,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -307,7 +296,7 @@ namespace UnityEngine
             _parent = newParent;
             newParent?.children.Add(this);
             if (worldPositionStays) position = world;
-            if (!was && gameObject.activeInHierarchy) gameObject.Activated(false);
+            if (!was && gameObject.activeInHierarchy) gameObject.Activated();
             else if (was && !gameObject.activeInHierarchy) gameObject.Deactivated();
         }
 

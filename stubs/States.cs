@@ -20,7 +20,6 @@ namespace EntityStates
     {
         public EntityStateMachine outer;
         public float fixedAge;
-        public float age;
 
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
@@ -28,7 +27,6 @@ namespace EntityStates
         protected CharacterMotor characterMotor => outer.GetComponent<CharacterMotor>();
         protected InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
-        protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         protected bool isAuthority
         {
             get
@@ -41,7 +39,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
@@ -49,7 +46,7 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        protected float damageStat, attackSpeedStat, moveSpeedStat, critStat;
+        protected float damageStat, attackSpeedStat, moveSpeedStat;
 
         public override void OnEnter()
         {
@@ -59,7 +56,6 @@ namespace EntityStates
             damageStat = body.damage;
             attackSpeedStat = body.attackSpeed;
             moveSpeedStat = body.moveSpeed;
-            critStat = body.crit;
         }
 
         protected Ray GetAimRay() =>
@@ -169,8 +165,6 @@ namespace RoR2
             }
             state?.FixedUpdate();
         }
-
-        private void Update() => state?.Update();
 
         private void OnDestroy() => state?.OnExit();
     }
