@@ -110,10 +110,10 @@ namespace Example
                 Console.WriteLine($"  portrait {Size(d.portraitIcon)}, passive icon {Size(skills.passiveSkill.icon?.texture)}");
                 Transform model = d.GetComponent<ModelLocator>().modelTransform;
                 CharacterModel characterModel = model.GetComponent<CharacterModel>();
-                if (characterModel)
-                    Console.WriteLine($"  model: {model.name}, renderers " + string.Join(", ", characterModel.baseRendererInfos.Select(r => $"{r.renderer.name} {r.defaultMaterial?.name}")));
-                else
-                    Console.WriteLine($"  model: {model.name}, renderers " + string.Join(", ", model.GetComponentsInChildren<Renderer>().Select(r => $"{r.name} {r.sharedMaterial?.name}")));
+                Renderer[] renderers = characterModel
+                    ? characterModel.baseRendererInfos.Select(r => r.renderer).ToArray()
+                    : model.GetComponentsInChildren<Renderer>();
+                Console.WriteLine($"  model: {model.name}, renderers " + string.Join(", ", renderers.Select(r => $"{r.name} {r.sharedMaterial?.name}")));
                 HurtBoxGroup hurtBoxes = model.GetComponent<HurtBoxGroup>();
                 ChildLocator locator = model.GetComponent<ChildLocator>();
                 Console.WriteLine($"  hurtboxes {(hurtBoxes ? hurtBoxes.hurtBoxes.Length : 0)}, child locator: "
@@ -144,6 +144,7 @@ namespace Example
     public static class Program
     {
         private static readonly string[] Slots = { "primary", "secondary", "utility", "special" };
+        private static readonly string[] DoctorCommands = { "aim", "move", "press", "hold", "attackspeed", "hurt" };
 
         public static void Main()
         {
@@ -180,7 +181,11 @@ namespace Example
         private static bool Run(string[] w)
         {
             CharacterBody doctor = Host.Doctor;
-            bool alive = doctor;
+            if (!doctor && DoctorCommands.Contains(w[0]))
+            {
+                Console.WriteLine("the doctor is dead");
+                return true;
+            }
             switch (w[0])
             {
                 case "enemy":
@@ -205,31 +210,23 @@ namespace Example
                 case "text":
                     Console.WriteLine(Language.currentLanguage.GetLocalizedStringByToken(w[1]));
                     break;
-                case "aim" when alive:
+                case "aim":
                     doctor.inputBank.aimDirection = new Vector3(F(w[1]), F(w[2]), F(w[3])).normalized;
                     break;
-                case "move" when alive:
+                case "move":
                     doctor.inputBank.moveVector = new Vector3(F(w[1]), 0, F(w[2])).normalized;
                     break;
-                case "press" when alive:
+                case "press":
                     Host.Hold(Slot(w[1]), 0f);
                     break;
-                case "hold" when alive:
+                case "hold":
                     Host.Hold(Slot(w[1]), F(w[2]));
                     break;
-                case "attackspeed" when alive:
+                case "attackspeed":
                     doctor.attackSpeed = F(w[1]);
                     break;
-                case "hurt" when alive:
-                    doctor.healthComponent.TakeDamage(new DamageInfo { damage = F(w[1]), position = doctor.corePosition });
-                    break;
-                case "aim":
-                case "move":
-                case "press":
-                case "hold":
-                case "attackspeed":
                 case "hurt":
-                    Console.WriteLine("the doctor is dead");
+                    doctor.healthComponent.TakeDamage(new DamageInfo { damage = F(w[1]), position = doctor.corePosition });
                     break;
                 default:
                     Console.WriteLine("unknown command: " + w[0]);

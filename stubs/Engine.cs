@@ -32,7 +32,7 @@ namespace UnityEngine
         private static void Each(string message)
         {
             foreach (Behaviour b in behaviours.ToList())
-                if (b.isActiveAndEnabled && (message != "Start" || !b.started))
+                if (b.live && (message != "Start" || !b.started))
                 {
                     if (message == "Start") b.started = true;
                     Message(b, message);

@@ -121,7 +121,7 @@ namespace RoR2
             Machine(bandit, "Weapon", typeof(Idle));
             var modelBase = new GameObject("ModelBase");
             modelBase.transform.SetParent(bandit.transform, false);
-            GameObject model = Model("mdlBandit2", "Empty", "SlashBlade");
+            GameObject model = Model("mdlBandit2");
             model.transform.SetParent(modelBase.transform, false);
             var mesh = new GameObject("Bandit2Mesh");
             mesh.transform.SetParent(model.transform, false);
@@ -131,7 +131,7 @@ namespace RoR2
             modelLocator.modelTransform = model.transform;
             assets[Bandit2Body] = bandit;
 
-            GameObject display = Model("Bandit2Display", "Idle");
+            GameObject display = Model("Bandit2Display");
             display.transform.SetParent(holder.transform, false);
             assets["Assets/RoR2/Base/Characters/Bandit2/Bandit2Display.prefab"] = display;
 
@@ -162,13 +162,13 @@ namespace RoR2
             machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(main);
         }
 
-        private static GameObject Model(string name, params string[] swing)
+        private static GameObject Model(string name)
         {
             var model = new GameObject(name);
             Animator animator = model.AddComponent<Animator>();
             animator.AddLayer("Base Layer", "Empty", "Idle");
             animator.AddLayer("Gesture, Additive", "Empty");
-            animator.AddLayer("Gesture, Override", swing);
+            animator.AddLayer("Gesture, Override", "Empty", "SlashBlade");
             animator.AddLayer("FullBody, Override", "Empty");
             return model;
         }

@@ -121,6 +121,12 @@ namespace UnityEngine
             if (_activeSelf == value) return;
             bool was = activeInHierarchy;
             _activeSelf = value;
+            ActiveChanged(was);
+        }
+
+        /// <summary>Wakes or puts to sleep what a change of its own or a parent's state turned on or off.</summary>
+        internal void ActiveChanged(bool was)
+        {
             if (!was && activeInHierarchy) Activated();
             else if (was && !activeInHierarchy) Deactivated();
         }
@@ -227,22 +233,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
         internal bool awoken, started, live;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (!gameObject.activeInHierarchy) return;
-                if (value) Wake(); else Sleep();
-            }
-        }
-
-        public bool isActiveAndEnabled => enabled && !destroyed && gameObject.activeInHierarchy;
 
         internal void Reset() { awoken = started = live = false; }
 
@@ -250,7 +241,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (!awoken) { awoken = true; Engine.Message(this, "Awake"); Engine.behaviours.Add(this); }
-            if (enabled && !live && !destroyed) { live = true; Engine.Message(this, "OnEnable"); }
+            if (!live && !destroyed) { live = true; Engine.Message(this, "OnEnable"); }
         }
 
         internal void Sleep()
@@ -296,8 +287,7 @@ namespace UnityEngine
             _parent = newParent;
             newParent?.children.Add(this);
             if (worldPositionStays) position = world;
-            if (!was && gameObject.activeInHierarchy) gameObject.Activated();
-            else if (was && !gameObject.activeInHierarchy) gameObject.Deactivated();
+            gameObject.ActiveChanged(was);
         }
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
