@@ -16,7 +16,7 @@ namespace PlagueDoctor
         public static void Attach(GameObject model)
         {
             // Without a "cane" bone there is no trail component, and Set then does nothing.
-            var cane = model.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "cane");
+            var cane = model.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "cane");
             if (cane == null)
             {
                 return;

@@ -73,7 +73,7 @@ namespace PlagueDoctor
             characterModel.autoPopulateLightInfos = true;
             // The PD_Coat renderer goes first. The others keep their hierarchy order, since LINQ
             // ordering is stable.
-            characterModel.baseRendererInfos = model.GetComponentsInChildren<Renderer>()
+            characterModel.baseRendererInfos = model.GetComponentsInChildren<Renderer>(true)
                 .OrderByDescending(r => r.name == "PD_Coat")
                 .Select(r => new CharacterModel.RendererInfo
                 {
@@ -123,7 +123,7 @@ namespace PlagueDoctor
             {
                 // Bone names are matched exactly and the first hit wins. A missing bone is left
                 // out, so a lookup of that name finds nothing.
-                var t = model.GetComponentsInChildren<Transform>().FirstOrDefault(x => x.name == mapping.Item2);
+                var t = model.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == mapping.Item2);
                 if (t != null)
                 {
                     pairs.Add(new ChildLocator.NameTransformPair { name = mapping.Item1, transform = t });
@@ -196,7 +196,7 @@ namespace PlagueDoctor
 
         private static void ApplyMaterials(GameObject model)
         {
-            foreach (var renderer in model.GetComponentsInChildren<Renderer>())
+            foreach (var renderer in model.GetComponentsInChildren<Renderer>(true))
             {
                 var source = renderer.sharedMaterial;
                 if (source != null && source.mainTexture != null)

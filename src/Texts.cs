@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace PlagueDoctor
 {
     /// <summary>
-    /// Localisation tables keyed by the same tokens in both languages; a key present in one table
-    /// only shows its raw token in the other language.
+    /// Localisation tables keyed by the same tokens in both languages; a key missing from Ru shows
+    /// the English text, and one missing from En shows its raw token in English.
     /// </summary>
     internal static class Texts
     {

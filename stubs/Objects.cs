@@ -159,9 +159,10 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => !(c as Object).destroyed);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = true)
+        /// <summary>Unity's rule: without includeInactive, objects not active in the hierarchy are skipped.</summary>
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            var found = new List<T>(GetComponents<T>());
+            var found = new List<T>(includeInactive || activeInHierarchy ? GetComponents<T>() : new T[0]);
             foreach (Transform child in transform.children) found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
         }
@@ -228,7 +229,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = true) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component

@@ -38,6 +38,7 @@ namespace PlagueDoctor.Tests
             Assert.Equal(new[] { "Cane", "HandL", "HandR", "Head", "Chest", "Hips" }, Enumerable.Range(0, locator.Count).Select(locator.FindChildName));
             Assert.Equal("cane", locator.FindChild("Cane").name);
             Assert.Single(model.GetComponentsInChildren<TrailRenderer>());
+            Assert.All(Host.Survivor.displayPrefab.GetComponentsInChildren<Renderer>(true), r => Assert.StartsWith("matPlagueDoctor", r.sharedMaterial.name));
             Assert.True(model.GetComponent<LayerFader>());
             Assert.Equal("lobby: PlagueDoctorDisplay plays Base Layer SelectFlask", Host.Lobby());
         }

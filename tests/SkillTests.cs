@@ -89,6 +89,12 @@ namespace PlagueDoctor.Tests
             Assert.Equal(4, Stacks(lem));
             Assert.Contains("sound: Play_bandit2_shift_enter", Game.Output);
             Assert.Contains("sound: Play_bandit2_shift_exit", Game.Output);
+            // Dashing in place, an enemy inside the radius is hit at 0, 0.08, 0.16, 0.24 and 0.32 s.
+            Game.Wait(6f);
+            Game.Enemy("near", doctor.transform.position.x, doctor.transform.position.z + 1f);
+            doctor.inputBank.aimDirection = Vector3.up;
+            Game.Press(2); Game.Wait(0.5f);
+            Assert.Equal(5, Count("-> near 22.5 (Utility)"));
         }
 
         [Fact]

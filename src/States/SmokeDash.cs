@@ -72,7 +72,7 @@ namespace PlagueDoctor.States
 
                 if (fixedAge >= _nextHit)
                 {
-                    _nextHit = fixedAge + HitInterval;
+                    _nextHit += HitInterval;
                     new BlastAttack
                     {
                         attacker = gameObject,
