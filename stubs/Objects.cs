@@ -162,7 +162,8 @@ namespace UnityEngine
         /// <summary>Unity's rule: without includeInactive, objects not active in the hierarchy are skipped.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            var found = new List<T>(includeInactive || activeInHierarchy ? GetComponents<T>() : new T[0]);
+            if (!includeInactive && !activeInHierarchy) return new T[0];
+            var found = new List<T>(GetComponents<T>());
             foreach (Transform child in transform.children) found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
         }
