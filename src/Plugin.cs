@@ -348,20 +348,20 @@ namespace PlagueDoctor
             // The body index exists only after the catalog assigns it, so it is read then.
             BodyCatalog.availability.CallWhenAvailable(() => BodyIndex = BodyCatalog.FindBodyIndex(BodyPrefab));
 
-            SurvivorDef scientist = ScriptableObject.CreateInstance<SurvivorDef>();
-            scientist.name = "PlagueDoctor";
-            scientist.bodyPrefab = BodyPrefab;
+            SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.name = "PlagueDoctor";
+            survivor.bodyPrefab = BodyPrefab;
             // The display model is built from the same inactive container that holds the body
             // prefab.
-            scientist.displayPrefab = customModel ? DoctorModel.MakeDisplay(BodyPrefab.transform.parent)
+            survivor.displayPrefab = customModel ? DoctorModel.MakeDisplay(BodyPrefab.transform.parent)
                                                   : GameAssets.Load<GameObject>("Assets/RoR2/Base/Characters/Bandit2/Bandit2Display.prefab");
-            scientist.displayNameToken = "PLAGUEDOCTOR_NAME";
-            scientist.descriptionToken = "PLAGUEDOCTOR_DESCRIPTION";
-            scientist.outroFlavorToken = "PLAGUEDOCTOR_OUTRO";
-            scientist.mainEndingEscapeFailureFlavorToken = "PLAGUEDOCTOR_FAIL";
-            scientist.primaryColor = new Color(0.45f, 0.95f, 0.3f);
-            scientist.desiredSortPosition = 100f;
-            _pack.survivorDefs.Add(new[] { scientist });
+            survivor.displayNameToken = "PLAGUEDOCTOR_NAME";
+            survivor.descriptionToken = "PLAGUEDOCTOR_DESCRIPTION";
+            survivor.outroFlavorToken = "PLAGUEDOCTOR_OUTRO";
+            survivor.mainEndingEscapeFailureFlavorToken = "PLAGUEDOCTOR_FAIL";
+            survivor.primaryColor = new Color(0.45f, 0.95f, 0.3f);
+            survivor.desiredSortPosition = 100f;
+            _pack.survivorDefs.Add(new[] { survivor });
 
             _pack.entityStateTypes.Add(new[]
             {
