@@ -273,7 +273,7 @@ namespace PlagueDoctor
 
     internal sealed class PlagueDoctorContent : IContentPackProvider
     {
-        public string identifier => "local.PlagueDoctor";
+        public string identifier => Plugin.Guid;
 
         private readonly ContentPack _pack = new ContentPack();
 
@@ -555,7 +555,7 @@ namespace PlagueDoctor
             new Harmony(Guid).PatchAll(typeof(Tokens));
             Plague.Initialize();
             Fx.Initialize();
-            Voice.Initialize(Path.GetDirectoryName(Info.Location));
+            Voice.Initialize(Folder);
         }
     }
 
