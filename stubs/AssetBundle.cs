@@ -32,19 +32,17 @@ namespace UnityEngine
                 }
                 string[] words = line.Split(' ');
                 Transform parent = holder.transform;
-                GameObject go = null;
                 foreach (string part in words[0].Split('/'))
                 {
                     Transform found = parent.Find(part);
                     if (found == null)
                     {
-                        go = new GameObject(part);
-                        go.transform.SetParent(parent, false);
-                        found = go.transform;
+                        found = new GameObject(part).transform;
+                        found.SetParent(parent, false);
                     }
                     parent = found;
                 }
-                go = parent.gameObject;
+                GameObject go = parent.gameObject;
                 if (words.Contains("Animator"))
                 {
                     Animator animator = go.AddComponent<Animator>();
