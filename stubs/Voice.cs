@@ -14,8 +14,6 @@ namespace RoR2
             ["ru"] = new Language("ru"),
         };
 
-        private readonly Dictionary<string, string> _strings = new Dictionary<string, string>();
-
         private Language(string name) => this.name = name;
 
         public string name { get; }
@@ -32,10 +30,9 @@ namespace RoR2
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
 
-        /// <summary>The game's own lookup; an unknown token returns the token. Not inlined, so a patch holds.</summary>
+        /// <summary>The game's own lookup; the stand-in holds none of the game's texts, so it returns the token. Not inlined, so a patch holds.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string GetLocalizedStringByToken(string token) =>
-            token != null && _strings.TryGetValue(token, out string value) ? value : token;
+        public string GetLocalizedStringByToken(string token) => token;
     }
 
     public class LocalUser
